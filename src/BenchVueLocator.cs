@@ -667,9 +667,9 @@ namespace Keysight.BenchVue.Common.Locator
                             {
                                 if (!String.IsNullOrEmpty(dialog.SelectedPath))
                                 {
-                                    if (File.Exists(dialog.SelectedPath))
+                                    if (Directory.Exists(dialog.SelectedPath))
                                     {
-                                        BenchVueDirectoryFullPath = Path.GetDirectoryName(dialog.SelectedPath);
+                                        BenchVueDirectoryFullPath = dialog.SelectedPath;
 
                                         // this should be the only way out of this statement
                                         // all other handles should either fallback or exception out.
@@ -1006,7 +1006,7 @@ namespace Keysight.BenchVue.Common.Locator
                         // then used as the last prefix, and the loop ends because ctr reaches the
                         // path length.
                         ctr = path.IndexOf(Path.DirectorySeparatorChar, ctr);
-                        if (!(ctr > 0))
+                        if (ctr < 0)
                             ctr = path.Length;
                         combPath = path.Substring(0, ctr);
                         string[] tokens = combPath.Split(Path.DirectorySeparatorChar);
