@@ -736,11 +736,11 @@ namespace Keysight.BenchVue.Common.Locator
         protected void Log(string message, params object[] args)
         {
             // message is used as a format string. Args are applied only when some are supplied.
-            string fullMsg = String.Format("{0} {1} {2}", DateTime.Now.ToShortDateString(), DateTime.Now.ToLongTimeString(), String.Format(message, args));
+            string fullMsg = String.Format("{0} {1} {2}", DateTime.Now.ToShortDateString(), DateTime.Now.ToLongTimeString(), args.Length > 0 ? String.Format(message, args) : message);
             // File logging happens only when enabled. Debug output is always written.
             if (IsLogEnabled)
                 LightLog.Log(fullMsg);
-            Debug.WriteLine("[Locator] " + fullMsg, args);            
+            Debug.WriteLine("[Locator] " + fullMsg);
         }
 
         #region AssemblyResolver

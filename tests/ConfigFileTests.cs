@@ -80,7 +80,8 @@ namespace Keysight.BenchVue.Common.Locator.Tests
             Assert.Equal("3.5", locator.BenchVueVersion);
             Assert.False(locator.IncludeInternal);
 
-            locator = Start("{ \"AssemblyResolveFallbackOrder\": [\"Directory\"], \"AssemblyResolveType\": \"Nope\", \"BenchVueDirectoryEnvVar\": \"OtherVar\" }");
+            // The enum's error text quotes the name, braces and all; logging it must not throw.
+            locator = Start("{ \"AssemblyResolveFallbackOrder\": [\"Directory\"], \"AssemblyResolveType\": \"{Nope}\", \"BenchVueDirectoryEnvVar\": \"OtherVar\" }");
             Assert.Equal("OtherVar", locator.BenchVueDirectoryEnvVar);
             Assert.Equal(AssemblyResolveType.Auto, locator.AssemblyResolveType);
             Assert.Equal(4, locator.AssemblyResolveFallbackOrder.Length);
