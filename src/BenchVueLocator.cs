@@ -461,6 +461,7 @@ namespace Keysight.BenchVue.Common.Locator
                     var psi = new ProcessStartInfo(filepath);
                     psi.WorkingDirectory = Path.GetDirectoryName(filepath);
                     Process p = Process.Start(psi);
+                    p?.Dispose();
 
                     // Wait for potential failure.
                     TimeSpan maxWaitTime = TimeSpan.FromSeconds(30);
@@ -534,7 +535,7 @@ namespace Keysight.BenchVue.Common.Locator
         protected void DetermineBenchVueInstallDir()
         {
             // The loop ends on a successful break, when fallback is disabled, or when a prompt
-            // error clears IsResolveTypeValid.
+            // error or a failed type with no fallback left clears IsResolveTypeValid.
             while (IsResolveTypeValid)
             {
 
@@ -813,7 +814,8 @@ namespace Keysight.BenchVue.Common.Locator
                 if (AssemblyResolveFallbackOrder != null)
                 {
                     // The fallback is the entry after the current type. If the current type is
-                    // missing from the order or is the last entry, the type stays as it is.
+                    // missing from the order or is the last entry, the type stays as it is and
+                    // IsResolveTypeValid is cleared, so the resolve loop ends.
                     int foundIndex = -1;
                     for (int ctr = 0; ctr < AssemblyResolveFallbackOrder.Length; ctr++)
                     {
@@ -829,6 +831,8 @@ namespace Keysight.BenchVue.Common.Locator
                     // check if next item is still within bounds
                     if (foundIndex >= 0 && foundIndex < AssemblyResolveFallbackOrder.Length)
                         this.AssemblyResolveType = AssemblyResolveFallbackOrder[foundIndex];                    
+                    else
+                        IsResolveTypeValid = false;
                 }
             }
         }

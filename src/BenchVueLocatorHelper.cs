@@ -85,6 +85,7 @@ namespace Keysight.BenchVue.Common.Locator
                     if (keysightKey != null)
                     {
                         benchViewKey = keysightKey.OpenSubKey(BenchVueLocatorHelper.BenchViewRegistryNode, false);
+                        keysightKey.Close();
                     }
                 }
                 catch
@@ -258,7 +259,7 @@ namespace Keysight.BenchVue.Common.Locator
 
                 // Any failure to start, such as a missing file at the combined path, is swallowed
                 // by the catch below and reported as false.
-                Process.Start(benchVueExePath);
+                Process.Start(benchVueExePath)?.Dispose();
                 // This wait blocks the calling thread for a fixed 20 seconds, so the result only
                 // says whether the service process had appeared by then. A slower start reports
                 // false even though it may come up later.

@@ -12,11 +12,14 @@ namespace Keysight.BenchVue.Common.Locator.Tests
             var locator = new TestLocator { AssemblyResolveType = AssemblyResolveType.Auto };
             locator.Fallback();
             Assert.Equal(AssemblyResolveType.Directory, locator.AssemblyResolveType);
+            Assert.True(locator.ResolveTypeValid);
 
-            // The last type, and a type missing from the order, stay.
+            // The last type, and a type missing from the order, stay. The search loop must then
+            // end, or it tries the same failing type forever.
             locator.AssemblyResolveType = AssemblyResolveType.UserPrompt;
             locator.Fallback();
             Assert.Equal(AssemblyResolveType.UserPrompt, locator.AssemblyResolveType);
+            Assert.False(locator.ResolveTypeValid);
             locator.AssemblyResolveFallbackOrder = new[] { AssemblyResolveType.Auto, AssemblyResolveType.Directory };
             locator.AssemblyResolveType = AssemblyResolveType.EnvironmentVariable;
             locator.Fallback();

@@ -23,6 +23,8 @@ namespace Keysight.BenchVue.Common.Locator.Tests
 
         public bool MatchVersionOn { set { MatchVersion = value; } }
 
+        public bool ResolveTypeValid { get { return IsResolveTypeValid; } }
+
         public void Walk()
         {
             WalkAssemblyFolders();
