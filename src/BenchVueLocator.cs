@@ -322,7 +322,6 @@ namespace Keysight.BenchVue.Common.Locator
                             // The listed folders replace the defaults, so "Dependencies" is
                             // searched only if the file lists it.
                             ClearLocalAssemblyDirectories();
-                            List<string> list = new List<string>();
                             foreach (object obj in arr)
                             {
                                 string folder = (string)obj;
@@ -438,7 +437,7 @@ namespace Keysight.BenchVue.Common.Locator
             {
                 bool isInstalled = false;
                 bool toStart = false;
-                String filepath = Path.Combine(BenchVueDirectoryFullPath, @"Platform\BenchVue\Keysight BenchVue.exe");
+                String filepath = Path.Combine(BenchVueDirectoryFullPath, BenchVueLocatorHelper.BenchVueShellRelativePathFromRoot);
                 if (File.Exists(filepath))
                 {
                     isInstalled = true;
