@@ -216,7 +216,7 @@ namespace Keysight.BenchVue.Common.Locator
                     var serializer = new JavaScriptSerializer();
                     var configValues = (Dictionary<string, object>)serializer.DeserializeObject(fileContents);
                     bool hasValidHeader = true;
-                    Version hasValidationVersion = null;
+                    Version configVersion = null;
                     // A file without a Header, or without a Header Type, is accepted. Only a Type
                     // that differs, ignoring case, makes the whole file be ignored. The Header
                     // Version is parsed but not used for anything else here.
@@ -232,7 +232,7 @@ namespace Keysight.BenchVue.Common.Locator
                         if (header.ContainsKey("Version"))
                         {
                             string headerVersion = (string)header["Version"];
-                            hasValidationVersion = new Version(headerVersion);
+                            configVersion = new Version(headerVersion);
                         }
                     }
                     
@@ -543,15 +543,15 @@ namespace Keysight.BenchVue.Common.Locator
                     try
                     {
                         // If several service processes run, only the first one returned is used.
-                        Process[] pname = Process.GetProcessesByName("Keysight BenchVue Service");
-                        if (pname == null || pname.Length == 0)
+                        Process[] processes = Process.GetProcessesByName("Keysight BenchVue Service");
+                        if (processes == null || processes.Length == 0)
                         {
                             Log("[BenchVueLocator] Auto: Unable to find running instance of BenchVue.");
                             FallbackOnAssemblyResolve();
                         }
                         else
                         {
-                            string processExePath = GetProcessExecutablePath(pname.First());
+                            string processExePath = GetProcessExecutablePath(processes.First());
                             string exeDir = Path.GetDirectoryName(processExePath);
 
                             // The service executable is expected two folders below the install

@@ -453,15 +453,15 @@ namespace Keysight.BenchVue.Common.Locator
         {
             get
             {
-                string benchViewCommonDirectory = "";
+                string benchViewDirectory = "";
 
                 try
                 {
-                    benchViewCommonDirectory = BenchVueLocatorHelper.GetBenchVueServiceDirectoryPath;
-                    if (!String.IsNullOrEmpty(benchViewCommonDirectory))
+                    benchViewDirectory = BenchVueLocatorHelper.GetBenchVueServiceDirectoryPath;
+                    if (!String.IsNullOrEmpty(benchViewDirectory))
                     {
                         // Go up one to the root
-                        benchViewCommonDirectory = Path.Combine(benchViewCommonDirectory, "..\\");
+                        benchViewDirectory = Path.Combine(benchViewDirectory, "..\\");
                     }
                 }
                 catch
@@ -469,7 +469,7 @@ namespace Keysight.BenchVue.Common.Locator
 
                 }
 
-                return benchViewCommonDirectory;
+                return benchViewDirectory;
             }
         }
 
@@ -478,7 +478,7 @@ namespace Keysight.BenchVue.Common.Locator
         /// </summary>
         public static bool IsBenchVueShellProcessRunning()
         {
-            bool isServiceRunning = false;
+            bool isShellRunning = false;
             try
             {
                 // Get all the processes and look for a match
@@ -505,7 +505,7 @@ namespace Keysight.BenchVue.Common.Locator
                     if (String.Compare(processName, BenchVueLocatorHelper.BenchVueShellExeName, true) == 0)
                     {
                         // We have a match, assume it is running, don't kill it
-                        isServiceRunning = true;
+                        isShellRunning = true;
                         break;
                     }
                 }
@@ -517,7 +517,7 @@ namespace Keysight.BenchVue.Common.Locator
                 Trace.WriteLine(ex.Message);
             }
 
-            return isServiceRunning;
+            return isShellRunning;
         }
 
         /// <summary>
