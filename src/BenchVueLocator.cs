@@ -103,8 +103,8 @@ namespace Keysight.BenchVue.Common.Locator
             Assembly entryAssembly = Assembly.GetEntryAssembly();
             if (entryAssembly != null)
             {
-                string lastLogFilename = Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly().Location) + ".Locator.log";
-                LogFilename = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Keysight\BenchVue\Logs", lastLogFilename);                
+                string logName = Path.GetFileNameWithoutExtension(entryAssembly.Location) + ".Locator.log";
+                LogFilename = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Keysight\BenchVue\Logs", logName);                
             }
         }
 
@@ -760,7 +760,6 @@ namespace Keysight.BenchVue.Common.Locator
 
         protected Assembly CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args)
         {
-            Assembly requestedAssembly = null;
             if (IsInDesignMode)
                 return null;
 
@@ -800,7 +799,7 @@ namespace Keysight.BenchVue.Common.Locator
                 Log(e.Message);
             }
 
-            return requestedAssembly;
+            return null;
         }
 
         /// <summary>
@@ -892,8 +891,8 @@ namespace Keysight.BenchVue.Common.Locator
             Assembly entryAssembly = Assembly.GetEntryAssembly();
             CurrentAssemblyFullName = entryAssembly.FullName;
             Module module = entryAssembly.ManifestModule;
-            PortableExecutableKinds portableExecutableKind = new PortableExecutableKinds();
-            ImageFileMachine imageFileMachine = new ImageFileMachine();
+            PortableExecutableKinds portableExecutableKind;
+            ImageFileMachine imageFileMachine;
             // The entry assembly's PE kind and machine are recorded and passed to ResolveAssembly.
             module.GetPEKind(out portableExecutableKind, out imageFileMachine);
             CurrentAssemblyPortableExecutableKind = portableExecutableKind;
