@@ -435,23 +435,18 @@ namespace Keysight.BenchVue.Common.Locator
             bool isRunning = BenchVueLocatorHelper.IsBenchVueShellProcessRunning();
             if (!isRunning)
             {
-                bool isInstalled = false;
                 bool toStart = false;
                 String filepath = Path.Combine(BenchVueDirectoryFullPath, BenchVueLocatorHelper.BenchVueShellRelativePathFromRoot);
                 if (File.Exists(filepath))
                 {
-                    isInstalled = true;
                     toStart = true;
                 }
                 else
                 {
-                    if (!isInstalled)
-                    {
-                        System.Windows.MessageBox.Show(Strings.NotInstalled);
-                        // Shutdown only requests the application to close, so the code below still
-                        // runs in this call.
-                        System.Windows.Application.Current.Shutdown();
-                    }
+                    System.Windows.MessageBox.Show(Strings.NotInstalled);
+                    // Shutdown only requests the application to close, so the code below still
+                    // runs in this call.
+                    System.Windows.Application.Current.Shutdown();
                 }
 
                 // Start Keysight BenchVue if installed but not started
@@ -502,22 +497,6 @@ namespace Keysight.BenchVue.Common.Locator
                     {
                         System.Windows.MessageBox.Show(Strings.UnableToStartBenchVue);
                         System.Windows.Application.Current.Shutdown();
-                    }
-                    
-                    bool isResponding = false;
-                    while (timeSpentWaitingFor < maxWaitTime)
-                    {
-                        try
-                        {
-                            isResponding = true;
-                            break;
-                        }
-                        catch (Exception)
-                        {
-                            // no need to show anything bc its exception. 
-                        }
-                        timeSpentWaitingFor = DateTime.Now - localTimeTracker;
-                        Thread.Sleep(waitInterval);
                     }
                 }  
               
