@@ -365,7 +365,6 @@ namespace Keysight.BenchVue.Common.Locator
         {
             IsInitialized = false;
             List<string> localAssemblyDirectories = new List<string>();
-            List<string> bvAssemblyDirectories = new List<string>();
 
             foreach (string localAssemblyDirectory in LocalAssemblyDirectories)
             {
@@ -462,18 +461,18 @@ namespace Keysight.BenchVue.Common.Locator
                     TimeSpan waitInterval = TimeSpan.FromSeconds(1);
                     TimeSpan timeSpentWaitingFor = TimeSpan.FromSeconds(0);
                     DateTime localTimeTracker = DateTime.Now;
-                    bool detectedLocatorProcess = false;
+                    bool detectedServiceProcess = false;
                     bool detectedMainProcess = false;
                     bool isFailure = false;
                     do
                     {
-                        bool isLocatorRunning = BenchVueLocatorHelper.IsBenchVueServiceProcessRunning();
-                        if (detectedLocatorProcess && !isLocatorRunning)
+                        bool isServiceRunning = BenchVueLocatorHelper.IsBenchVueServiceProcessRunning();
+                        if (detectedServiceProcess && !isServiceRunning)
                         {
                             isFailure = true;
                             break;
                         }
-                        detectedLocatorProcess = isLocatorRunning;
+                        detectedServiceProcess = isServiceRunning;
 
                         bool isMainRunning = BenchVueLocatorHelper.IsBenchVueShellProcessRunning();
                         if (detectedMainProcess && !isMainRunning)
@@ -484,7 +483,7 @@ namespace Keysight.BenchVue.Common.Locator
                         detectedMainProcess = isMainRunning;
 
                         // if both spawned, fine. proceed.
-                        if (detectedLocatorProcess && detectedMainProcess)
+                        if (detectedServiceProcess && detectedMainProcess)
                             break;
 
                         // Elapsed time is measured from wall-clock start, so time spent in the
