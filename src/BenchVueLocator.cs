@@ -453,8 +453,7 @@ namespace Keysight.BenchVue.Common.Locator
                 {
                     var psi = new ProcessStartInfo(filepath);
                     psi.WorkingDirectory = Path.GetDirectoryName(filepath);
-                    Process p = Process.Start(psi);
-                    p?.Dispose();
+                    Process.Start(psi)?.Dispose();
 
                     // Wait for potential failure.
                     TimeSpan maxWaitTime = TimeSpan.FromSeconds(30);
