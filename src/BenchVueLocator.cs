@@ -1024,13 +1024,13 @@ namespace Keysight.BenchVue.Common.Locator
         /// Resolve an assembly and returns the absolute path of its file.
         /// </summary>
         /// <param name="currentAssemblyFullName">Full name of the entry assembly</param>
-        /// <param name="currentAssemblyProcessorType"></param>
+        /// <param name="currentAssemblyPortableExecutableKind"></param>
         /// <param name="currentAssemblyImageFileMachine"></param>
         /// <param name="assemblyFullName">Full name of the requested assembly</param>
         /// <returns>Returns the path of the matching assembly file, or null</returns>
         protected string ResolveAssembly(
             string currentAssemblyFullName,
-            PortableExecutableKinds currentAssemblyProcessorType,
+            PortableExecutableKinds currentAssemblyPortableExecutableKind,
             ImageFileMachine currentAssemblyImageFileMachine,
             string assemblyFullName
             )

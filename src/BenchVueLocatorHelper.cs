@@ -296,15 +296,15 @@ namespace Keysight.BenchVue.Common.Locator
                         return benchViewServiceDirectory;
                     }
 
-                    RegistryKey benchRegKey = benchViewKey.OpenSubKey(BenchVueLocatorHelper.BenchConnectivityServiceRegistryNode); // BenchConnectivityService
-                    if (benchRegKey == null)
+                    RegistryKey benchCSKey = benchViewKey.OpenSubKey(BenchVueLocatorHelper.BenchConnectivityServiceRegistryNode); // BenchConnectivityService
+                    if (benchCSKey == null)
                     {
                         // Missing BenchConnectivityService node key, not installed
                         return benchViewServiceDirectory;
                     }
 
                     // Get the install location
-                    string installLocation = benchRegKey.GetValue(BenchVueLocatorHelper.InstallLocationRegistryValue, string.Empty).ToString();
+                    string installLocation = benchCSKey.GetValue(BenchVueLocatorHelper.InstallLocationRegistryValue, string.Empty).ToString();
                     if (String.IsNullOrEmpty(installLocation))
                     {
                         // Missing some data, assume the worse
