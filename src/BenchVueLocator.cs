@@ -458,7 +458,7 @@ namespace Keysight.BenchVue.Common.Locator
                     // Wait for potential failure.
                     TimeSpan maxWaitTime = TimeSpan.FromSeconds(30);
                     TimeSpan waitInterval = TimeSpan.FromSeconds(1);
-                    TimeSpan timeSpentWaitingFor = TimeSpan.FromSeconds(0);
+                    TimeSpan timeSpentWaitingFor = TimeSpan.Zero;
                     DateTime localTimeTracker = DateTime.Now;
                     bool detectedServiceProcess = false;
                     bool detectedMainProcess = false;
